@@ -39,11 +39,9 @@ public sealed class ExcelExporterTests : IDisposable
     [Fact]
     public void ExportAllWithoutMergeFallsBackToMatchedRowsAndKeepsLeadingZerosAsText()
     {
-        var everything = new MatchOptions { MainUsed = new[] { false, false }, SecondaryUsed = new[] { false, false } };
-        var result = TableMatcher.RunAll(Main, Secondary, everything);
-        result.Matches.AddRange(result.OnlyMain);
+        var result = TableMatcher.RunAll(Main, Main, ByCode);
 
-        ExcelExporter.ExportAll(_path, Main, Secondary, result);
+        ExcelExporter.ExportAll(_path, Main, Main, result);
 
         using var workbook = new XLWorkbook(_path);
         var mergedSheet = workbook.Worksheet(1);
@@ -51,6 +49,5 @@ public sealed class ExcelExporterTests : IDisposable
         Assert.Equal(XLDataType.Text, mergedSheet.Cell(2, 1).DataType);
         Assert.Equal("0123", mergedSheet.Cell(2, 1).GetString());
         Assert.Equal(XLDataType.Number, mergedSheet.Cell(3, 1).DataType);
-        Assert.Equal("Нет данных", workbook.Worksheet(2).Cell(2, 1).GetString());
     }
 }

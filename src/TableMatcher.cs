@@ -324,7 +324,7 @@ public static class TableMatcher
         var sec = secondary.Rows.Select(row => (Row: row, Parts: RowParts(row, secIdx, keyCount, o))).ToList();
         // This marks secondary rows matched by at least one main row. Rows never marked become
         // onlySecondary, in table order.
-        var matchedOnlySecondary = new bool[sec.Count];
+        var secondaryMatched = new bool[sec.Count];
 
         foreach (var row in main.Rows)
         {
@@ -348,7 +348,7 @@ public static class TableMatcher
                     // PartsContain also rejects any empty part on either side.
                     if (orMode ? AnyColContains(mp, s.Parts) : PartsContain(mp, s.Parts))
                     {
-                        matchedOnlySecondary[i] = true;
+                        secondaryMatched[i] = true;
                         c.BRows.Add((s.Row, 100.0));
                     }
                 }
@@ -366,7 +366,7 @@ public static class TableMatcher
                     if (!orMode && s.Parts.Any(string.IsNullOrEmpty)) continue;
                     double sim = ColumnSim(mp, s.Parts, orMode);
                     if (sim < thr) continue;
-                    matchedOnlySecondary[i] = true;
+                    secondaryMatched[i] = true;
                     c.BRows.Add((s.Row, Math.Round(sim * 100, 1)));
                 }
             }
@@ -376,7 +376,7 @@ public static class TableMatcher
         for (int i = 0; i < sec.Count; i++)
         {
             token.ThrowIfCancellationRequested();
-            if (matchedOnlySecondary[i]) continue;
+            if (secondaryMatched[i]) continue;
             onlySecondary.Add(sec[i].Row);
         }
 

@@ -76,12 +76,12 @@ public static class ExcelExporter
                 var ms = result.Pairs.Where(p => p.RowA == row).ToList();
                 // The type shown is the first pair's type for that row, not the best one; the
                 // score is the maximum over all its pairs.
-                var best = ms.FirstOrDefault()?.Type ?? "";
+                var type = ms.FirstOrDefault()?.Type ?? "";
                 var score = ms.Count == 0 ? 0 : ms.Max(p => p.Score);
                 var bCount = ms.Count;
-                SetCell(ws, r + 2, main.Columns.Count + 1, best);
+                SetCell(ws, r + 2, main.Columns.Count + 1, type);
                 SetCell(ws, r + 2, main.Columns.Count + 2,
-                    best == "нечёткое" ? score.ToString("0.#", CultureInfo.InvariantCulture) : "");
+                    type == "нечёткое" ? score.ToString("0.#", CultureInfo.InvariantCulture) : "");
                 SetCell(ws, r + 2, main.Columns.Count + 3,
                     bCount == 0 ? "" : bCount.ToString(CultureInfo.InvariantCulture));
             }

@@ -597,8 +597,8 @@ public static class TableMatcher
             // Deduplication uses the full raw row, not normalized keys. The used and ignore
             // parameters do not affect the result; template is used only for its cancellation
             // token.
-            var normalized = row.Select(value => value ?? "").ToArray();
-            string key = JoinKey(normalized);
+            var cells = row.Select(value => value ?? "").ToArray();
+            string key = JoinKey(cells);
             if (!seen.Add(key))
             {
                 removed++;

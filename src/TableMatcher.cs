@@ -1,5 +1,4 @@
 using System.Text;
-using ClosedXML.Excel;
 
 namespace ExcelMatcher;
 
